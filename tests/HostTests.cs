@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// Each test starts the stand-in host in its own process and folder, as a user would: the plugins
+// keep static state, so one start per process.
+public sealed class HostTests
+{
+    private static readonly string Pivot = new DirectoryInfo(AppContext.BaseDirectory).Name;
+
+    [Fact]
+    public void PlantationsFixPatchesSilvestresToTheBuiltInCategory()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        string output = RunHost(folder);
+
+        int waiting = output.IndexOf("[CaldebexFix/PlantationsFix] Target assembly is not loaded yet; waiting for Plantations.", StringComparison.Ordinal);
+        int patched = output.IndexOf("[CaldebexFix/PlantationsFix] SAFEGUARD OK: patched methods=1; replacements=1/1.", StringComparison.Ordinal);
+        Assert.True(waiting >= 0 && patched > waiting, output);
+        Assert.Contains("[Info   :Plantations] Piece category: Misc" + Environment.NewLine, output);
+        Assert.True(File.Exists(Path.Combine(folder, "BepInEx", "config", "CaldebexFix.cfg")));
+    }
+
+    [Fact]
+    public void ProducersFixKeepsCraftingOutOfTheCustomCategories()
+    {
+        string output = RunHost(Directory.CreateTempSubdirectory().FullName);
+
+        Assert.Contains("[AlriLix/ProducersFix] SAFEGUARD OK" + Environment.NewLine, output);
+        Assert.Contains("[Info   :Producers] Custom categories: Producers" + Environment.NewLine, output);
+    }
+
+    private static string Artifact(string project, string file)
+    {
+        return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", project, Pivot, file));
+    }
+
+    private static string RunHost(string folder, params string[] dlls)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
+        start.ArgumentList.Add(Artifact("Host", "Host.dll"));
+        foreach (string dll in dlls)
+        {
+            start.ArgumentList.Add(dll);
+        }
+
+        using (Process process = Process.Start(start))
+        {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, output);
+            return output;
+        }
+    }
+}

@@ -19,7 +19,14 @@ public sealed class HostTests
         int patched = output.IndexOf("[CaldebexFix/PlantationsFix] SAFEGUARD OK: patched methods=1; replacements=1/1.", StringComparison.Ordinal);
         Assert.True(waiting >= 0 && patched > waiting, output);
         Assert.Contains("[Info   :Plantations] Piece category: Misc" + Environment.NewLine, output);
-        Assert.True(File.Exists(Path.Combine(folder, "BepInEx", "config", "CaldebexFix.cfg")));
+
+        // A first start writes the one shared file, with both switches on.
+        string config = Path.Combine(folder, "BepInEx", "config", "CaldebexFix.cfg");
+        Assert.Equal(new[] { config }, Directory.GetFiles(Path.GetDirectoryName(config)));
+        string saved = File.ReadAllText(config);
+        Assert.Contains("[Plantations]", saved);
+        Assert.Contains("[Producers]", saved);
+        Assert.DoesNotContain("Enabled = false", saved);
     }
 
     [Fact]
@@ -29,6 +36,30 @@ public sealed class HostTests
 
         Assert.Contains("[AlriLix/ProducersFix] SAFEGUARD OK" + Environment.NewLine, output);
         Assert.Contains("[Info   :Producers] Custom categories: Producers" + Environment.NewLine, output);
+    }
+
+    [Theory]
+    [InlineData("Plantations", "[CaldebexFix/PlantationsFix] DISABLED BY CONFIG.", "Piece category: Silvestres", "[AlriLix/ProducersFix] SAFEGUARD OK", "Custom categories: Producers")]
+    [InlineData("Producers", "[AlriLix/ProducersFix] DISABLED BY CONFIG.", "Custom categories: Crafting, Producers", "[CaldebexFix/PlantationsFix] SAFEGUARD OK", "Piece category: Misc")]
+    public void EachSwitchIsReadFromTheOneSharedFile(string disabledSection, params string[] expectedLines)
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        string config = Path.Combine(folder, "BepInEx", "config", "CaldebexFix.cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(config));
+        File.WriteAllText(config, "[" + disabledSection + "]\nEnabled = false\n");
+
+        string output = RunHost(folder);
+
+        foreach (string line in expectedLines)
+        {
+            Assert.Contains(line, output);
+        }
+
+        // The user's value stays in its section, and no other config file is written.
+        string saved = File.ReadAllText(config);
+        int section = saved.IndexOf("[" + disabledSection + "]", StringComparison.Ordinal);
+        Assert.True(section >= 0 && saved.IndexOf("Enabled = ", section, StringComparison.Ordinal) == saved.IndexOf("Enabled = false", section, StringComparison.Ordinal), saved);
+        Assert.Equal(new[] { config }, Directory.GetFiles(Path.GetDirectoryName(config)));
     }
 
     private static string Artifact(string project, string file)

@@ -62,7 +62,7 @@ public sealed class ProducersFix : BaseUnityPlugin
 
     private bool LoadEnabledFromSharedConfig()
     {
-        string sharedConfigPath = Path.Combine(Paths.ConfigPath, "AlriLix.cfg");
+        string sharedConfigPath = Path.Combine(Paths.ConfigPath, "CaldebexFix.cfg");
         // The shared file is opened without saving on every change; the explicit Save below writes
         // it once.
         _sharedConfig = new ConfigFile(sharedConfigPath, false);

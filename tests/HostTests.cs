@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using BepInEx;
 using Xunit;
 
-// Each test starts the stand-in host in its own process and folder, as a user would: the plugins
-// keep static state, so one start per process.
+// The tests start the stand-in host in its own process and folder, as a user would: the plugins keep
+// static state, so one start per process, and only the teardown test starts them in the test's own.
 public sealed class HostTests
 {
     private static readonly string Pivot = new DirectoryInfo(AppContext.BaseDirectory).Name;
@@ -60,6 +62,56 @@ public sealed class HostTests
         int section = saved.IndexOf("[" + disabledSection + "]", StringComparison.Ordinal);
         Assert.True(section >= 0 && saved.IndexOf("Enabled = ", section, StringComparison.Ordinal) == saved.IndexOf("Enabled = false", section, StringComparison.Ordinal), saved);
         Assert.Equal(new[] { config }, Directory.GetFiles(Path.GetDirectoryName(config)));
+    }
+
+    [Fact]
+    public void PlantationsFixPatchesAtOnceWhenPlantationsIsAlreadyLoaded()
+    {
+        string output = RunHost(Directory.CreateTempSubdirectory().FullName, Artifact("Host", "Plantations.dll"), Artifact("Host", "CaldebexFix.dll"));
+
+        Assert.Contains("[CaldebexFix/PlantationsFix] SAFEGUARD OK: patched methods=1; replacements=1/1.", output);
+        Assert.DoesNotContain("waiting for Plantations", output);
+    }
+
+    // Each variant of a target stands in for the stand-in, under the same assembly name.
+    [Theory]
+    [InlineData("PlantationsNoCall", "Plantations.dll", "[CaldebexFix/PlantationsFix] No vulnerable 'Silvestres' Set(string) pattern found. Nothing was patched.")]
+    [InlineData("PlantationsNoSafeSet", "Plantations.dll", "FAIL-CLOSED: no methods were patched.", "Piece category: Silvestres")]
+    [InlineData("ProducersTwice", "Producers.dll", "[AlriLix/ProducersFix] SAFEGUARD SKIPPED", "Custom categories: Crafting")]
+    public void FixesStandDownOnAShapeTheyDoNotKnow(string variant, string dll, params string[] expectedLines)
+    {
+        string output = RunHost(Directory.CreateTempSubdirectory().FullName, Artifact("Host", "CaldebexFix.dll"), Artifact(variant, dll));
+
+        foreach (string line in expectedLines)
+        {
+            Assert.Contains(line, output);
+        }
+    }
+
+    // The host never runs a target after the fixes' OnDestroy, so this one test drives it in-process.
+    [Fact]
+    public void OnDestroyLeavesThePatchedMethodsUnpatched()
+    {
+        Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
+        string[] targets = { Artifact("Host", "Plantations.dll"), Artifact("Host", "Producers.dll") };
+        TextWriter console = Console.Out;
+        StringWriter output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            Host.Stop(Host.Start(new[] { Artifact("Host", "CaldebexFix.dll") }.Concat(targets)));
+            // The targets start again after both fixes are destroyed.
+            Host.Start(targets);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        string text = output.ToString();
+        Assert.Contains("Piece category: Misc", text);
+        Assert.Contains("Piece category: Silvestres", text);
+        Assert.Contains("Custom categories: Producers, Crafting", text);
     }
 
     private static string Artifact(string project, string file)

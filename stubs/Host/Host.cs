@@ -11,15 +11,12 @@ public static class Host
     public static void Main(string[] args)
     {
         Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-        string[] dlls = args.Length > 0
-            ? args
-            : new[] { "CaldebexFix.dll", "Plantations.dll", "Producers.dll" };
-        if (args.Length == 0)
+        string[] dlls = args;
+        if (dlls.Length == 0)
         {
-            for (int i = 0; i < dlls.Length; i++)
-            {
-                dlls[i] = Path.Combine(AppContext.BaseDirectory, dlls[i]);
-            }
+            // With none named: the fix DLL, then the two target stand-ins, all built beside the host.
+            string folder = AppContext.BaseDirectory;
+            dlls = new[] { Path.Combine(folder, "CaldebexFix.dll"), Path.Combine(folder, "Plantations.dll"), Path.Combine(folder, "Producers.dll") };
         }
 
         Stop(Start(dlls));

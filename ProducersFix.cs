@@ -7,7 +7,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 
-[BepInPlugin("local.alrilix.producers", "ProducersFix", "1.0.0")]
+[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 public sealed class ProducersFix : BaseUnityPlugin
 {
     private const string PluginGuid = "local.alrilix.producers";
@@ -242,7 +242,7 @@ public sealed class ProducersFix : BaseUnityPlugin
 
         // A method that registers categories more than once is treated as unrecognised, so the
         // prefix is only installed on the single-call shape.
-        if (matches != 1)
+        if (matches != ExpectedCallCount)
         {
             return 0;
         }

@@ -268,11 +268,11 @@ public sealed class PlantationsFix : BaseUnityPlugin
             // Pattern: ldstr "Silvestres"; callvirt PieceManager.BuildingPieceCategory::Set(string).
             for (int i = 0; i + 9 < il.Length; i++)
             {
-                // 0x72 is the ldstr opcode, followed by a 4-byte string token, so a callvirt
-                // (0x6F) directly after it sits at i + 5, with its method token in bytes i + 6 to
-                // i + 9. The loop bound i + 9 < il.Length keeps that last token byte in range. For
+                // The one-byte ldstr opcode is followed by a 4-byte string token, so a callvirt
+                // directly after it sits at i + 5, with its method token in bytes i + 6 to i + 9.
+                // The loop bound i + 9 < il.Length keeps that last token byte in range. For
                 // example, a match at i = 0 spans bytes 0 through 9.
-                if (il[i] != 0x72 || il[i + 5] != 0x6F)
+                if (il[i] != OpCodes.Ldstr.Value || il[i + 5] != OpCodes.Callvirt.Value)
                 {
                     continue;
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Emit;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -227,7 +228,7 @@ public sealed class ProducersFix : BaseUnityPlugin
         // counts. A token that does not resolve throws, and the catch in TryPatch rolls back.
         for (int i = 0; i + 4 < il.Length; i++)
         {
-            if (il[i] != 0x28 || il[i + 4] != 0x06)
+            if (il[i] != OpCodes.Call.Value || il[i + 4] != 0x06)
             {
                 continue;
             }

@@ -398,10 +398,10 @@ public sealed class PlantationsFix : BaseUnityPlugin
             }
 
             // Replace the string argument with value 0 and call the typed overload instead.
-            CodeInstruction level = new CodeInstruction(OpCodes.Ldc_I4_0);
-            level.labels.AddRange(list[i].labels);
-            level.blocks.AddRange(list[i].blocks);
-            list[i] = level;
+            CodeInstruction category = new CodeInstruction(OpCodes.Ldc_I4_0);
+            category.labels.AddRange(list[i].labels);
+            category.blocks.AddRange(list[i].blocks);
+            list[i] = category;
             // Only the operand changes. The opcode stays callvirt, and the instance already on the
             // stack is still passed to the typed overload.
             list[i + 1].operand = _safeSet;

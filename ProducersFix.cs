@@ -251,9 +251,8 @@ public sealed class ProducersFix : BaseUnityPlugin
         return matches;
     }
 
-    private static bool IsGetCustomTag(MethodBase methodBase)
+    private static bool IsGetCustomTag(MethodInfo method)
     {
-        MethodInfo method = methodBase as MethodInfo;
         if (method == null)
         {
             return false;
